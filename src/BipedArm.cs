@@ -54,20 +54,25 @@ public class BipedArm : BipedPart
 
         Hand = Chain.AddBone();
         Hand.Parent = LowerArm;
+        Chain.AddEffector(Hand);
     }
 
     internal void ComputeInternalTargetPoses()
     {
         InternalTargetHandPose = Biped.ApplySolveOffset(TargetHandPose);
         InternalElbowPosition = Biped.ApplySolveOffset(TargetElbowPosition);
+        SetEffectorTarget(Hand, InternalTargetHandPose);
     }
 
     internal void Solve()
     {
+        // The upper arm hangs from the shoulder, which SpineTop has carried.
+        Shoulder?.FixChildrenToRelativeToCurrentPose();
+
         Bone upperArm = UpperArm;
         Bone lowerArm = LowerArm;
         Bone hand = Hand;
-        float3 targetPos = TargetHandPose.position;
+        float3 targetPos = InternalTargetHandPose.position;
         // Pole direction for the elbow bend.
         float3 targetPole = float3.Down;
         TrigonometricSolver.Pose(upperArm, lowerArm, hand, in targetPos, targetPole, BendTargetMode.TargetVector);

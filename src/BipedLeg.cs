@@ -38,6 +38,7 @@ public class BipedLeg : BipedPart
 
         Foot = Chain.AddBone();
         Foot.Parent = LowerLeg;
+        Chain.AddEffector(Foot);
     }
 
     internal void ComputeInternalTargetPoses()
@@ -45,6 +46,7 @@ public class BipedLeg : BipedPart
         // Reads the offset computed for the current Solve; stale if called outside Biped.Solve.
         InternalTargetFootPose = Biped.ApplySolveOffset(TargetFootPose);
         InternalTargetKneePosition = Biped.ApplySolveOffset(TargetKneePosition);
+        SetEffectorTarget(Foot, InternalTargetFootPose);
     }
 
     internal void Solve()

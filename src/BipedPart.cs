@@ -14,4 +14,15 @@ public abstract class BipedPart
     {
         Biped = biped;
     }
+
+    /// <summary>
+    /// Hands an internal target pose to the bone's effector, whose rotation the bone takes at the
+    /// end of Biped.Solve.
+    /// </summary>
+    protected void SetEffectorTarget(Bone bone, in RigidTransform pose)
+    {
+        Effector effector = Chain.GetEffectorOrAdd(bone);
+        effector.TargetPosition = pose.position;
+        effector.TargetRotation = pose.rotation;
+    }
 }

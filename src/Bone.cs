@@ -116,6 +116,21 @@ public class Bone
     }
 
     /// <summary>
+    /// Gives each direct child, relative to this bone's current position and rotation, the offset
+    /// and rotation it had relative to this bone's initial ones. Grandchildren stay where they are.
+    /// </summary>
+    public void FixChildrenToRelativeToCurrentPose()
+    {
+        floatQ turn = Rotation * InitialRotation.Inverted;
+        for (int i = 0; i < ChildCount; i++)
+        {
+            Bone child = GetChild(i);
+            child.Position = Position + turn * (child.InitialPosition - InitialPosition);
+            child.Rotation = turn * child.InitialRotation;
+        }
+    }
+
+    /// <summary>
     /// Detaches the handle; IsRemoved becomes true and further member access fails.
     /// </summary>
     internal void Remove()

@@ -600,7 +600,7 @@ public partial class BoneChain
 
 	/// <summary>
 	/// With exactSize false the array only grows; with exactSize true it is resized to exactly the
-	/// requested size. Existing elements are copied when preserveData is set.
+	/// requested size. Existing elements that fit are copied when preserveData is set.
 	/// </summary>
 	private void EnsureCapacity<T>(ref T[] array, int capacity, bool exactSize, bool preserveData)
 	{
@@ -612,12 +612,12 @@ public partial class BoneChain
 		// Larger than we need
 		if (!exactSize && length >= capacity) return;
 
-		// Need a bigger array
+		// Need an array of the requested size
 		T[] oldArr = array;
 		array = new T[capacity];
 		if (preserveData && oldArr != null)
 		{
-			Array.Copy(oldArr, array, oldArr.Length);
+			Array.Copy(oldArr, array, Math.Min(oldArr.Length, capacity));
 		}
 	}
 
