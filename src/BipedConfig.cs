@@ -12,5 +12,5 @@ public class BipedConfig
     /// Must be at least 1: SpineTop and SpineBottom index into the spine list, and limbs attach to
     /// them.
     /// </summary>
-    public int SpineBoneCount = 0;
+    public int SpineBoneCount = 1;
 }

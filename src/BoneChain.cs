@@ -153,6 +153,9 @@ public partial class BoneChain
 	/// If false, the underlying buffer will have AT LEAST (but potentially more than) <paramref name="count"/> elements.</param>
 	public void SetBoneCount(int count, bool exactSize = true)
 	{
+		// Remove trimmed bones, with their effectors, before the buffers shrink
+		while (BoneCount > count) RemoveLastBone();
+
 		// Increase capacity
 		if (exactSize)
 		{
@@ -304,7 +307,7 @@ public partial class BoneChain
 		_terminalBoneIndexes.Clear();
 
 		// Populate parent/child relationships and terminal points
-		if (_boneParentIndexes[0] > 0) throw new Exception("Root bone cannot have a parent!");
+		if (_boneParentIndexes[0] >= 0) throw new Exception("Root bone cannot have a parent!");
 		// Bone 0 is treated as the root; every other bone needs a valid parent index within the
 		// chain.
 		for (int boneIndex = 1; boneIndex < BoneCount; boneIndex++)

@@ -106,7 +106,7 @@ public class BipedTests
     {
         Biped biped = new();
         Assert.Throws<ArgumentNullException>(() => biped.RebuildBones(null));
-        Assert.Throws<ArgumentOutOfRangeException>(() => biped.RebuildBones(new BipedConfig()));
+        Assert.Throws<ArgumentOutOfRangeException>(() => biped.RebuildBones(new BipedConfig { SpineBoneCount = 0 }));
     }
 
     [Fact]

@@ -71,8 +71,12 @@ public class BoneChainTests
         chain.SetBoneCount(6);
         Assert.Equal(6, chain.BoneCount);
         Assert.Null(chain.GetBone(5).Parent);
+        Bone trimmed = chain.GetBone(3);
+        chain.AddEffector(trimmed);
         chain.SetBoneCount(2);
         Assert.Equal(2, chain.BoneCount);
+        Assert.True(trimmed.IsRemoved);
+        Assert.Equal(0, chain.EffectorCount);
         Assert.Equal(1, chain.GetBone(1).InitialPosition.y);
 
         Bone last = chain.GetBone(1);
