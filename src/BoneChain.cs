@@ -419,7 +419,7 @@ public partial class BoneChain
 					subBase.ComputeMultiplier();
 					_solvePlan.Add(subBase);
 					foreach (int backwardSolveBone in subBase.backwardSolves)
-						_solvePlan.Add(new StrikePose.SolvePlan.BackwardSolve { startBoneIndex = backwardSolveBone });
+						_solvePlan.Add(new BackwardSolve { startBoneIndex = backwardSolveBone });
 					break;
 				}
 
@@ -687,7 +687,7 @@ public partial class BoneChain
 					SolveForward(subBase);
 					break;
 
-				case StrikePose.SolvePlan.BackwardSolve backwardSolve:
+				case BackwardSolve backwardSolve:
 					SolveBackward(backwardSolve.startBoneIndex);
 					break;
 
