@@ -69,12 +69,9 @@ public class BipedArm : BipedPart
         // The upper arm hangs from the shoulder, which SpineTop has carried.
         Shoulder?.FixChildrenToRelativeToCurrentPose();
 
-        Bone upperArm = UpperArm;
-        Bone lowerArm = LowerArm;
-        Bone hand = Hand;
         float3 targetPos = InternalTargetHandPose.position;
         // Pole direction for the elbow bend.
         float3 targetPole = float3.Down;
-        TrigonometricSolver.Pose(upperArm, lowerArm, hand, in targetPos, targetPole, BendTargetMode.TargetVector);
+        TrigonometricSolver.Pose(UpperArm, LowerArm, Hand, in targetPos, targetPole, BendTargetMode.TargetVector);
     }
 }

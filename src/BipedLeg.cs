@@ -51,13 +51,10 @@ public class BipedLeg : BipedPart
 
     internal void Solve()
     {
-        Bone upperLeg = UpperLeg;
-        Bone lowerLeg = LowerLeg;
-        Bone foot = Foot;
         float3 targetPos = InternalTargetFootPose.position;
         // The knee bends toward the skeleton's solve-space forward, so the legs follow body
         // orientation rather than world axes.
         float3 targetPole = Biped.SolveForward;
-        TrigonometricSolver.Pose(upperLeg, lowerLeg, foot, in targetPos, targetPole, BendTargetMode.TargetVector);
+        TrigonometricSolver.Pose(UpperLeg, LowerLeg, Foot, in targetPos, targetPole, BendTargetMode.TargetVector);
     }
 }
