@@ -340,9 +340,9 @@ public partial class BoneChain
 		// Reset to invalid values
 		BoneLengths.Fill(-1);
 
-		foreach (int terminatalIndex in _terminalBoneIndexes)
+		foreach (int terminalIndex in _terminalBoneIndexes)
 		{
-			ComputeBoneLengthRecursive(terminatalIndex);
+			ComputeBoneLengthRecursive(terminalIndex);
 		}
 	}
 
